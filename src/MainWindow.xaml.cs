@@ -2414,7 +2414,7 @@ namespace AntivirusApp
             }
 
             // Сканируем выбранную папку
-            await ScanDirectory(folderPath, SearchOption.TopDirectoryOnly);
+            await ScanDirectory(folderPath, SearchOption.AllDirectories);
 
             StopScanning();
             ShowScanResults();

@@ -762,7 +762,7 @@ namespace AntivirusApp
             public ObservableCollection<ScanResultDisplay> RecentThreats { get; set; } = new();
         }
 
-        public DashboardStats Dashboard { get; set; } = new DashboardStats();
+        public Models.DashboardStats Dashboard { get; set; } = new Models.DashboardStats();
 
         private readonly string configPath = "settings.json";
 

@@ -15,7 +15,11 @@ namespace AntivirusApp.Background
         private readonly DispatcherTimer _timer;
         private readonly string _folderToScan;
         private readonly Action<string, bool, string> _onFileScanned;
-        private readonly string configPath = "settings.json";
+        /// <summary>
+        /// The settings file that the settings screen writes (MainWindow.GetFullConfigPath).
+        /// </summary>
+        private readonly string configPath = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Antivirus", "settings.json");
         /// <summary>
         /// Path to last seen MD5; a file appears here only after it has been hashed successfully.
         /// </summary>
@@ -44,7 +48,7 @@ namespace AntivirusApp.Background
         }
 
         /// <summary>
-        /// Reads ScanIntervalHours from settings.json; a missing file, missing key or parse error
+        /// Reads ScanIntervalHours from the settings file; a missing file, missing key or parse error
         /// falls back to 12 hours.
         /// </summary>
         private int LoadScanInterval()

@@ -254,7 +254,7 @@ namespace AntivirusApp
                 );
 
                 var response = await httpClient.PostAsync(
-                    $"{ACTIVATION_SERVER_IP}/api/codes/activate",
+                    $"{Environment.GetEnvironmentVariable("ACTIVATION_SERVER") ?? ACTIVATION_SERVER_IP}/api/codes/activate",
                     content
                 );
 

@@ -46,7 +46,9 @@ namespace AntivirusApp.Scanner
 
                 if (Cache.TryGetValue(hash, out var cached)) return cached;
 
-                var req = new HttpRequestMessage(HttpMethod.Get, $"https://www.virustotal.com/api/v3/files/{hash}");
+                // VIRUSTOTAL_URL, where set, points the lookup at another base address.
+                var baseUrl = Environment.GetEnvironmentVariable("VIRUSTOTAL_URL") ?? "https://www.virustotal.com";
+                var req = new HttpRequestMessage(HttpMethod.Get, $"{baseUrl}/api/v3/files/{hash}");
                 req.Headers.Add("x-apikey", ApiKey);
 
                 using var resp = await client.SendAsync(req, ct);

@@ -904,7 +904,7 @@ namespace AntivirusApp
             Loaded += MainWindow_Loaded;
         }
 
-        private readonly HashSet<string> scannedFiles = new();
+        private readonly HashSet<(string Path, string Hash)> scannedFiles = new();
 
         private void UpdateStatistics()
         {
@@ -2526,8 +2526,8 @@ namespace AntivirusApp
 
             Dispatcher.Invoke(() =>
             {
-                if (scannedFiles.Contains(path)) return;
-                scannedFiles.Add(path);
+                // Пропускаем только тот же файл с тем же содержимым: изменённый файл показываем снова
+                if (!scannedFiles.Add((path, hash))) return;
 
                 logger.Debug($"Файл добавлен в UI: {path}, Статус: {(infected ? "Угроза" : "Чисто")}");
 

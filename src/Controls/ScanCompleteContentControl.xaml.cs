@@ -17,11 +17,15 @@ namespace AntivirusApp.Controls
         public ScanCompleteContentControl()
         {
             InitializeComponent();
+        }
 
-            // Puts the close button back at its XAML margin whenever Visibility changes.
+        static ScanCompleteContentControl()
+        {
+            // Puts the close button back at its XAML margin whenever Visibility changes; type-wide
+            // metadata may be overridden only once, so it is done here and not per instance.
             VisibilityProperty.OverrideMetadata(
                 typeof(ScanCompleteContentControl),
-                new FrameworkPropertyMetadata(Visibility.Visible, (_, _) => ResetPositions()));
+                new FrameworkPropertyMetadata(Visibility.Visible, (d, _) => ((ScanCompleteContentControl)d).ResetPositions()));
         }
 
         private void ResetPositions()

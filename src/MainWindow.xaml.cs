@@ -1377,7 +1377,7 @@ namespace AntivirusApp
                     return true;
 
                 // Пропускаем системные папки Windows (но сами файлы в них сканируем)
-                if (path.Contains(@"\Windows\") && !path.Contains(@"\Windows\System32\"))
+                if (path.Contains(@"\Windows\") && !(path + @"\").Contains(@"\Windows\System32\"))
                     return true;
 
                 return false;

@@ -29,7 +29,8 @@ namespace AntivirusApp.Scanner
                 if (IsInitialized) return;
 
                 // Every entry in the archive is read as lines of hashes; blank lines are skipped.
-                foreach (var entry in ZipFile.Open("signatures", ZipArchiveMode.Read).Entries)
+                using (var archive = ZipFile.Open("signatures", ZipArchiveMode.Read))
+                foreach (var entry in archive.Entries)
                 {
                     using (Stream entryStream = entry.Open())
                     using (StreamReader reader = new StreamReader(entryStream))

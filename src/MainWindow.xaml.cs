@@ -1003,13 +1003,13 @@ namespace AntivirusApp
         {
             if (!isActivated) return;
 
-            if (DashboardThreatBordir != null)
+            if (DashboardThreatBorder != null)
             {
-                DashboardThreatBordir.Height = 40;
-                DashboardThreatBordir.Width = 255;
-                DashboardThreatBordir.HorizontalAlignment = HorizontalAlignment.Left;
-                DashboardThreatBordir.VerticalAlignment = VerticalAlignment.Top;
-                DashboardThreatBordir.UpdateLayout();
+                DashboardThreatBorder.Height = 40;
+                DashboardThreatBorder.Width = 255;
+                DashboardThreatBorder.HorizontalAlignment = HorizontalAlignment.Left;
+                DashboardThreatBorder.VerticalAlignment = VerticalAlignment.Top;
+                DashboardThreatBorder.UpdateLayout();
             }
 
             // ВАЖНО: здесь больше ничего не подкладываем
@@ -1092,11 +1092,11 @@ namespace AntivirusApp
                     DashboardThreatCount.Text = $"Смотреть {unclean.Count} инфицированных файла";
 
                     // Геометрия ромбика в свернутом виде
-                    DashboardThreatBordir.Width = 255;
-                    DashboardThreatBordir.Height = 40;
-                    DashboardThreatBordir.HorizontalAlignment = HorizontalAlignment.Left;
-                    DashboardThreatBordir.VerticalAlignment = VerticalAlignment.Top;
-                    DashboardThreatBordir.ClearValue(FrameworkElement.MarginProperty);
+                    DashboardThreatBorder.Width = 255;
+                    DashboardThreatBorder.Height = 40;
+                    DashboardThreatBorder.HorizontalAlignment = HorizontalAlignment.Left;
+                    DashboardThreatBorder.VerticalAlignment = VerticalAlignment.Top;
+                    DashboardThreatBorder.ClearValue(FrameworkElement.MarginProperty);
 
                     foreach (var file in lastScanInfo.InfectedFilesList)
                     {
@@ -1662,12 +1662,12 @@ namespace AntivirusApp
         private void InitializeThreatsBorder()
         {
             // Инициализируем размер ромба
-            if (DashboardThreatBordir != null)
+            if (DashboardThreatBorder != null)
             {
-                DashboardThreatBordir.Width = 255;
-                DashboardThreatBordir.Height = 40;
-                DashboardThreatBordir.HorizontalAlignment = HorizontalAlignment.Left;
-                DashboardThreatBordir.VerticalAlignment = VerticalAlignment.Top;
+                DashboardThreatBorder.Width = 255;
+                DashboardThreatBorder.Height = 40;
+                DashboardThreatBorder.HorizontalAlignment = HorizontalAlignment.Left;
+                DashboardThreatBorder.VerticalAlignment = VerticalAlignment.Top;
             }
         }
 
@@ -1677,12 +1677,12 @@ namespace AntivirusApp
 
             int infectedCount = dashboardInfectedFiles?.Count(f => !f.IsDeleted) ?? 0;
 
-            DashboardThreatBordir.Height = 40; 
-            DashboardThreatBordir.Width = isCurrentlyCollapsed ? 250 : 255;
+            DashboardThreatBorder.Height = 40; 
+            DashboardThreatBorder.Width = isCurrentlyCollapsed ? 250 : 255;
 
-            DashboardThreatBordir.HorizontalAlignment = HorizontalAlignment.Left;
-            DashboardThreatBordir.VerticalAlignment = VerticalAlignment.Top;
-            DashboardThreatBordir.ClearValue(FrameworkElement.MarginProperty);
+            DashboardThreatBorder.HorizontalAlignment = HorizontalAlignment.Left;
+            DashboardThreatBorder.VerticalAlignment = VerticalAlignment.Top;
+            DashboardThreatBorder.ClearValue(FrameworkElement.MarginProperty);
 
             if (isCurrentlyCollapsed)
             {
@@ -1699,7 +1699,7 @@ namespace AntivirusApp
                 DashboardThreatsList.Visibility = Visibility.Collapsed;
             }
 
-            DashboardThreatBordir.UpdateLayout();
+            DashboardThreatBorder.UpdateLayout();
 
             double contentHeight = Math.Min(infectedCount * 60, 200);
             LastScanPanel.MinHeight = isCurrentlyCollapsed ? (160 + contentHeight + 20) : 160;

@@ -2199,7 +2199,7 @@ namespace AntivirusApp
         private void SetInfectedCountWhileScanning(int count)
         {
             ThreatCountText.Text = count > 0 ? $"Найдено {count} инфицированных файла" : string.Empty;
-            ThreadList.Visibility = count > 0 ? Visibility.Visible : Visibility.Collapsed;
+            ThreatList.Visibility = count > 0 ? Visibility.Visible : Visibility.Collapsed;
         }
 
         #region Настройки и таймер

@@ -125,7 +125,7 @@ namespace AntivirusApp.Background
             try
             {
                 var files = Directory.GetFiles(_folderToScan, "*.*", SearchOption.AllDirectories);
-                AntivirusApp.Scanner.SignatureDatabase.LoadSignatures();
+                SignatureDatabase.LoadSignatures();
                 foreach (var file in files)
                 {
                     try
@@ -133,21 +133,21 @@ namespace AntivirusApp.Background
                         // Hashed separately from ScanFile; a read error here throws into the
                         // per-file catch, so that file is not recorded and is tried again next
                         // tick.
-                        var currentHash = AntivirusApp.Scanner.FileScanner.ComputeMD5(file);
+                        var currentHash = FileScanner.ComputeMD5(file);
                         scannedFileHashes[file] = currentHash;
 
-                        var result = AntivirusApp.Scanner.FileScanner.ScanFile(file);
-                        AntivirusApp.Scanner.VTCheck vt = AntivirusApp.Scanner.VTCheck.Unknown("skip");
+                        var result = FileScanner.ScanFile(file);
+                        VTCheck vt = VTCheck.Unknown("skip");
 
                         // The "Ошибка" check guards against the error marker; ComputeMD5 itself
                         // throws instead of returning it.
                         if (ShouldCheckWithVirusTotal(file) && !string.IsNullOrWhiteSpace(currentHash) && currentHash != "Ошибка")
                         {
-                            vt = await AntivirusApp.Scanner.VirusTotalScanner.CheckHashAsync(currentHash);
+                            vt = await VirusTotalScanner.CheckHashAsync(currentHash);
                         }
                         // Infected if either source says so; VT errors, Unknown and skips count as
                         // not infected.
-                        bool isInfectedCombined = result.IsInfected || vt.State == AntivirusApp.Scanner.VTState.Malicious;
+                        bool isInfectedCombined = result.IsInfected || vt.State == VTState.Malicious;
 
                         _onFileScanned?.Invoke(file, isInfectedCombined, currentHash);
                         logger.Info($"Сканирован: {file} | локально={(result.IsInfected ? "да" : "нет")} | VT={vt.State}({vt.Malicious}) | hash={currentHash}");
@@ -179,7 +179,7 @@ namespace AntivirusApp.Background
                 {
                     try
                     {
-                        var currentHash = AntivirusApp.Scanner.FileScanner.ComputeMD5(file);
+                        var currentHash = FileScanner.ComputeMD5(file);
 
                         // New paths and changed content both trigger a scan; unchanged files are
                         // skipped entirely, including the online check.
@@ -191,17 +191,17 @@ namespace AntivirusApp.Background
                             
                             // Cheap after the first call because of the initialised flag; kept
                             // here so a tick before any full scan still has signatures.
-                            AntivirusApp.Scanner.SignatureDatabase.LoadSignatures();
+                            SignatureDatabase.LoadSignatures();
                             
-                            var result = AntivirusApp.Scanner.FileScanner.ScanFile(file);
-                            AntivirusApp.Scanner.VTCheck vt = AntivirusApp.Scanner.VTCheck.Unknown("skip");
+                            var result = FileScanner.ScanFile(file);
+                            VTCheck vt = VTCheck.Unknown("skip");
 
                             if (ShouldCheckWithVirusTotal(file) && !string.IsNullOrWhiteSpace(currentHash) && currentHash != "Ошибка")
                             {
-                                vt = await AntivirusApp.Scanner.VirusTotalScanner.CheckHashAsync(currentHash);
+                                vt = await VirusTotalScanner.CheckHashAsync(currentHash);
                             }
 
-                            bool isInfectedCombined = result.IsInfected || vt.State == AntivirusApp.Scanner.VTState.Malicious;
+                            bool isInfectedCombined = result.IsInfected || vt.State == VTState.Malicious;
 
                             _onFileScanned?.Invoke(file, isInfectedCombined, currentHash);
                             logger.Info($"Изменён/новый: {file} | локально={(result.IsInfected ? "да" : "нет")} | VT={vt.State}({vt.Malicious}) | hash={currentHash}");

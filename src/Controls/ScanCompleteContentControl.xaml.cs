@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using AntivirusApp;                     
-using AntivirusApp.Background;           
 using MainWindow = AntivirusApp.MainWindow;
 
 namespace AntivirusApp.Controls

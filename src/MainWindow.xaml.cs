@@ -86,7 +86,7 @@ namespace AntivirusApp
 
                 // === settings.json ===
                 string fullCfg = GetFullConfigPath();
-                string oldCfg  = Path.GetFullPath("settings.json"); // то, что у тебя было рядом с exe/проектом
+                string oldCfg  = Path.GetFullPath("settings.json"); // прежнее место: рядом с exe/проектом
 
                 // Если в AppData ещё нет, но локально был — переносим
                 if (!File.Exists(fullCfg) && File.Exists(oldCfg))
@@ -95,7 +95,7 @@ namespace AntivirusApp
                 // Если вообще нет — создаём дефолтный
                 if (!File.Exists(fullCfg))
                 {
-                    var def = new AppSettings(); // твой класс
+                    var def = new AppSettings();
                     File.WriteAllText(fullCfg, JsonConvert.SerializeObject(def, Formatting.Indented), Encoding.UTF8);
                 }
 
@@ -772,7 +772,7 @@ namespace AntivirusApp
             public DateTime NextScanTime { get; set; } = DateTime.Now.AddHours(12);
             public bool HasScannedBefore { get; set; } = false;
             public LastScanInfo LastScanInfo { get; set; }
-            // НОВОЕ: список всех сканирований
+            // список всех сканирований
             public List<LastScanInfo> ScanHistoryList { get; set; } = new List<LastScanInfo>();
         }
 
@@ -1012,7 +1012,7 @@ namespace AntivirusApp
                 DashboardThreatBorder.UpdateLayout();
             }
 
-            // ВАЖНО: здесь больше ничего не подкладываем
+            // Тестовые данные здесь не подкладываем
             RefreshDashboard();
 
             logger.Info($"Окно загружено. Статистика: Visible={StatisticsVisibility}, Scanned={TotalScannedFiles}, Infected={TotalInfectedFiles}, Cleaned={TotalCleanedFiles}");
@@ -1728,7 +1728,7 @@ namespace AntivirusApp
             hasScannedBefore = true;
             SaveSettings();
 
-            // ОТЛАДКА: Принудительно обновляем статистику
+            // Принудительно обновляем статистику
             UpdateStatistics();
 
             // Обновляем дашбордный текст
@@ -2370,7 +2370,7 @@ namespace AntivirusApp
 
             if (openFileDialog.ShowDialog() == true)
             {
-                ShowTargetedScanUI();                      // ← наш хелпер
+                ShowTargetedScanUI();
                 await PerformTargetedScan(openFileDialog.FileName);
             }
         }

@@ -455,14 +455,14 @@ namespace AntivirusApp
                     PaperButtonImage.Source = new System.Windows.Media.Imaging.BitmapImage(
                         new Uri("Resources/PaperPicked.png", UriKind.Relative));
                     ScanButtonImage.Source = new System.Windows.Media.Imaging.BitmapImage(
-                        new Uri("Resources/sss.png", UriKind.Relative));
+                        new Uri("Resources/Scan.png", UriKind.Relative));
                 }
                 else
                 {
                     PaperButtonImage.Source = new System.Windows.Media.Imaging.BitmapImage(
                         new Uri("Resources/Paper.png", UriKind.Relative));
                     ScanButtonImage.Source = new System.Windows.Media.Imaging.BitmapImage(
-                        new Uri("Resources/sssPicked.png", UriKind.Relative));
+                        new Uri("Resources/ScanPicked.png", UriKind.Relative));
                 }
                 
                 // Переключаем содержимое в зависимости от активности кнопки
@@ -1063,7 +1063,7 @@ namespace AntivirusApp
                 {
                     DashboardStatusIcon.Source =
                         new System.Windows.Media.Imaging.BitmapImage(
-                            new Uri("/Resources/Security (1).png", UriKind.Relative));
+                            new Uri("/Resources/SecurityThreat.png", UriKind.Relative));
 
                     DashboardThreatStatus.Text = "Найдены инфицированные файлы";
 
@@ -1132,7 +1132,7 @@ namespace AntivirusApp
         internal void DashboardButton_Click(object sender, RoutedEventArgs e)
         {
             ScanButtonImage.Source = new System.Windows.Media.Imaging.BitmapImage(
-                new Uri("Resources/sss.png", UriKind.Relative));
+                new Uri("Resources/Scan.png", UriKind.Relative));
             PaperButtonImage.Source = new System.Windows.Media.Imaging.BitmapImage(
                 new Uri("Resources/Paper.png", UriKind.Relative));
 
@@ -1166,7 +1166,7 @@ namespace AntivirusApp
         private async void QuickScan_Click(object sender, RoutedEventArgs e)
         {
             ScanButtonImage.Source = new System.Windows.Media.Imaging.BitmapImage(
-                new Uri("Resources/sssPicked.png", UriKind.Relative));
+                new Uri("Resources/ScanPicked.png", UriKind.Relative));
             PaperButtonImage.Source = new System.Windows.Media.Imaging.BitmapImage(
                 new Uri("Resources/Paper.png", UriKind.Relative));
             currentScanType = "quick";
@@ -1183,7 +1183,7 @@ namespace AntivirusApp
         private async void FullScan_Click(object sender, RoutedEventArgs e)
         {
             ScanButtonImage.Source = new System.Windows.Media.Imaging.BitmapImage(
-                new Uri("Resources/sssPicked.png", UriKind.Relative));
+                new Uri("Resources/ScanPicked.png", UriKind.Relative));
             PaperButtonImage.Source = new System.Windows.Media.Imaging.BitmapImage(
                 new Uri("Resources/Paper.png", UriKind.Relative));
             currentScanType = "full";
@@ -1761,7 +1761,7 @@ namespace AntivirusApp
                     ScanCompleteContent.StatusIcon.Source = new System.Windows.Media.Imaging.BitmapImage(
                         new Uri("/Resources/Tick Square.png", UriKind.Relative));
                     ScanCompleteContent.MainStatusIcon.Source = new System.Windows.Media.Imaging.BitmapImage(
-                        new Uri("/Resources/Security (1).png", UriKind.Relative));
+                        new Uri("/Resources/SecurityThreat.png", UriKind.Relative));
                 }
                 else
                 {
@@ -2345,7 +2345,7 @@ namespace AntivirusApp
         private void ShowTargetedScanUI()
         {
             ScanButtonImage.Source = new System.Windows.Media.Imaging.BitmapImage(
-                new Uri("Resources/sssPicked.png", UriKind.Relative));
+                new Uri("Resources/ScanPicked.png", UriKind.Relative));
             PaperButtonImage.Source = new System.Windows.Media.Imaging.BitmapImage(
                 new Uri("Resources/Paper.png", UriKind.Relative));
 

@@ -931,8 +931,8 @@ namespace AntivirusApp
                         ScannedCount = scan.FilesScanned.ToString(),
                         InfectedCount = scan.ThreatsFound.ToString(),
                         CleanedCount = (scan.InfectedFilesList?.Count(f => f.IsDeleted) ?? 0).ToString(),
-                        InfectedBackground = scan.ThreatsFound > 0 ? "#FFD5D5" : "#FFD5D5",
-                        CleanedBackground = (scan.InfectedFilesList?.Count(f => f.IsDeleted) ?? 0) > 0 ? "#E4FFD5" : "#E4FFD5",
+                        InfectedBackground = "#FFD5D5",
+                        CleanedBackground = "#E4FFD5",
                         CleanedBadgeVisibility = (scan.InfectedFilesList?.Count(f => f.IsDeleted) ?? 0) > 0 ? Visibility.Visible : Visibility.Collapsed,
                         CleanedDotVisibility = (scan.InfectedFilesList?.Count(f => f.IsDeleted) ?? 0) == 0 && scan.ThreatsFound == 0 ? Visibility.Visible : Visibility.Collapsed
                     });

@@ -37,7 +37,7 @@ namespace AntivirusApp.Scanner
                     while (!reader.EndOfStream)
                     {
                         string line = reader.ReadLine();
-                        if (line == null || string.IsNullOrEmpty(line)) continue;
+                        if (string.IsNullOrEmpty(line)) continue;
                         VirusSignatures.Add(line);
                     }
                 }

@@ -629,7 +629,7 @@ namespace AntivirusApp
 
             if (result == MessageBoxResult.Yes)
             {
-                ClearTestData();
+                ClearAllData();
                 RefreshDashboard();
                 MsgBox.Show($"Все данные очищены!\nФайл был удален: {fullConfigPath}", "Готово",
                     MsgBtn.OK, MsgImg.Information);
@@ -642,7 +642,7 @@ namespace AntivirusApp
             UpdateStatistics();
         }
 
-        private void ClearTestData()
+        private void ClearAllData()
         {
             try
             {
